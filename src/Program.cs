@@ -141,10 +141,10 @@ namespace OMF_repair
                 {
                     Console.WriteLine(x.name);
                     writer.Seek((int)x.pos, SeekOrigin.Begin);
-                    // Only the name's characters are written, with no terminator. The original
-                    // terminator or old bytes remain after a shorter name, and a longer name runs
-                    // past the stored name size.
+                    // The name's characters are written with a zero after them, so a shorter name
+                    // ends there; a longer name still runs past the stored name size.
                     writer.Write(x.name.ToCharArray());
+                    writer.Write((byte)0);
                 }
             }
         }
