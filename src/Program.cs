@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace OMF_repair
@@ -59,6 +60,7 @@ namespace OMF_repair
 
                         Anims anim = new Anims();
                         anim.pos = reader.BaseStream.Position;
+                        anim.size = namesize;
                         anim.name = ReadSuperString(reader);
                         ModelCast.Add(anim);
 
@@ -129,7 +131,7 @@ namespace OMF_repair
                 }
             }
 
-            using (BinaryWriter writer = new BinaryWriter(File.Open(filename, FileMode.Open)))
+            using (BinaryWriter writer = new BinaryWriter(File.Open(filename, FileMode.Open), Encoding.Latin1))
             {
                 foreach(Anims y in SequenceCast)
                 {
@@ -139,10 +141,11 @@ namespace OMF_repair
                 }
                 foreach (Anims x in ModelCast)
                 {
+                    // A name is cut to fit its stored size with the zero after it, and written one
+                    // byte per char as ReadSuperString read it.
+                    x.name = x.name.Substring(0, Math.Min(x.name.Length, (int)x.size - 1));
                     Console.WriteLine(x.name);
                     writer.Seek((int)x.pos, SeekOrigin.Begin);
-                    // The name's characters are written with a zero after them, so a shorter name
-                    // ends there; a longer name still runs past the stored name size.
                     writer.Write(x.name.ToCharArray());
                     writer.Write((byte)0);
                 }
@@ -172,6 +175,7 @@ namespace OMF_repair
         public class Anims
         {
             public long pos { get; set; }
+            public uint size { get; set; }
             public string name { get; set; }
             public short index { get; set; }
         }

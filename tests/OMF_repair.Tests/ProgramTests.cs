@@ -45,7 +45,7 @@ namespace OMF_repair.Tests
             writer.Write((short)sequences.Length);
             foreach (string name in sequences)
             {
-                writer.Write(Encoding.ASCII.GetBytes(name + "\0"));
+                writer.Write(Encoding.Latin1.GetBytes(name + "\0"));
                 writer.Write(30);
                 writer.Write((short)0);
                 slotPos?.Add(stream.Position);
@@ -88,8 +88,8 @@ namespace OMF_repair.Tests
         {
             List<long> modelPos = new List<long>();
             List<long> slotPos = new List<long>();
-            byte[] original = MakeOmf(new[] { "model_zero", "model_one", "model_two" },
-                new[] { "walk", "run" }, 14, modelPos, slotPos);
+            byte[] original = MakeOmf(new[] { "model_zero", "model_one", "model_two", "model_three" },
+                new[] { "walk", "caf\u00e9", "a_sequence_name_too_long" }, 14, modelPos, slotPos);
             string path = Write(original, "unit.omf");
 
             string printed = Run(path);
@@ -97,11 +97,14 @@ namespace OMF_repair.Tests
             byte[] expected = (byte[])original.Clone();
             BitConverter.GetBytes((short)0).CopyTo(expected, slotPos[0]);
             BitConverter.GetBytes((short)1).CopyTo(expected, slotPos[1]);
+            BitConverter.GetBytes((short)2).CopyTo(expected, slotPos[2]);
             Encoding.ASCII.GetBytes("walk\0").CopyTo(expected, modelPos[0]);
-            Encoding.ASCII.GetBytes("run\0").CopyTo(expected, modelPos[1]);
+            // One byte per char, and a name longer than its 16-byte block is cut to fit.
+            Encoding.Latin1.GetBytes("caf\u00e9\0").CopyTo(expected, modelPos[1]);
+            Encoding.ASCII.GetBytes("a_sequence_name\0").CopyTo(expected, modelPos[2]);
             Assert.Equal(expected, File.ReadAllBytes(path));
             Assert.Equal(original, File.ReadAllBytes(path + ".bak"));
-            Assert.Equal(new[] { "walk", "run", "model_two" },
+            Assert.Equal(new[] { "walk", "caf\u00e9", "a_sequence_name", "model_three" },
                 printed.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
         }
 
