@@ -41,9 +41,9 @@ namespace OMF_repair
                     return;
                 }
 
-                int food = reader.ReadInt32();
+                int section1_id = reader.ReadInt32();
                 uint section1_size = reader.ReadUInt32();
-                if (food != 0 || section1_size != 4)
+                if (section1_id != 0 || section1_size != 4)
                 {
                     return;
                 }
@@ -71,9 +71,9 @@ namespace OMF_repair
                     }
                 }
 
-                int cake = reader.ReadInt32();
+                int section2_id = reader.ReadInt32();
                 uint section2_size = reader.ReadUInt32();
-                if (cake != 15)
+                if (section2_id != 15)
                 {
                     return;
                 }
@@ -86,8 +86,8 @@ namespace OMF_repair
                 for (int i = 0; i < section3; i++)
                 {
                     ReadSuperString(reader);
-                    short someint = reader.ReadInt16();
-                    for (int ii = 0; ii < someint; ii++)
+                    short entrycount = reader.ReadInt16();
+                    for (int ii = 0; ii < entrycount; ii++)
                     {
                         // An empty name is followed by one byte, any other name by an int16.
                         if (ReadSuperString(reader) == "")
@@ -103,7 +103,7 @@ namespace OMF_repair
                 short section4 = reader.ReadInt16();
                 for (int i = 0; i < section4; i++)
                 {
-                    string anims = ReadSuperString(reader);
+                    string sequencename = ReadSuperString(reader);
                     //Skip fps and skip something int16
                     reader.ReadInt32();
                     reader.ReadInt16();
@@ -113,11 +113,11 @@ namespace OMF_repair
                     // points at the next int16, which the write-back later overwrites with the
                     // sequence's index.
                     anim.pos = reader.BaseStream.Position;
-                    anim.name = anims;
+                    anim.name = sequencename;
                     // Model entries are renamed by position: entry i takes the name of sequence i.
                     // If there are more sequences than model entries, ModelCast[i] throws before
                     // the writer opens, and the file stays as read.
-                    ModelCast[i].name = anims;
+                    ModelCast[i].name = sequencename;
                     anim.index = (short)i;
                     SequenceCast.Add(anim);
 
@@ -154,7 +154,7 @@ namespace OMF_repair
 
         static string ReadSuperString(BinaryReader reader)
         {
-            string string_writer = "";
+            string text = "";
             while (true)
             {
                 byte chara = reader.ReadByte();
@@ -162,12 +162,12 @@ namespace OMF_repair
                 // the stream throws.
                 if (chara == 0x00 || chara == 0x0A)
                 {
-                    return string_writer;
+                    return text;
                 }
                 else
                 {
                     // Each byte becomes one char, so only single-byte text is read correctly.
-                    string_writer += Convert.ToChar(chara).ToString();
+                    text += Convert.ToChar(chara).ToString();
                 }
             }
         }
